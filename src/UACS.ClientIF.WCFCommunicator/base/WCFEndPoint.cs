@@ -65,7 +65,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 			EndpointAddress endpointAddress = CreateEndpointAddress(serverIPAddress, accessPort);
 			NetTcpBinding binding = CreateBinding(config);
 
-			ChannelFactory<TWCFContract> newFactory = new DuplexChannelFactory<TWCFContract>(notifyClass, binding, endpointAddress);
+			ChannelFactory<TWCFContract> newFactory = new DuplexChannelFactory<TWCFContract>(new InstanceContext(notifyClass), binding, endpointAddress);
 
 			TWCFContract opendChannel = default(TWCFContract);
 			try
@@ -142,7 +142,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 					}
 				}
 			} finally {
-				if (iarCompleted && iar != null) {
+				if (iar != null && (iarCompleted || iar.IsCompleted)) {
 					iar.AsyncWaitHandle.Close();
 					try {
 						newChannel.EndOpen(iar);

@@ -35,7 +35,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
                 {
                     return proxy.GetDiagnosticData( stationName, out resultIsAbnormal );
-                }, out result, out message );
+                }, ref result, ref message );
 
             if ( result == UACSRtnCode.eSuccess )
             {
@@ -61,7 +61,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
                 {
                     return proxy.GetDiagnosticDetailData( stationName, out resultDiagnosticDataList );
-                }, out result, out message );
+                }, ref result, ref message );
 
             if ( result == UACSRtnCode.eSuccess )
             {

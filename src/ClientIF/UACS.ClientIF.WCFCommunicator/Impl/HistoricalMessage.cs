@@ -47,7 +47,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.RegisterRetrieveConditions( alarmSessionID, userID, memCondition, memRecipe, out memResults );
-            }, out result, out message );
+            }, ref result, ref message );
 
             if ( result == UACSRtnCode.eSuccess )
             {
@@ -76,7 +76,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.UnRegisterRetrieveConditions( alarmSessionID, userID );
-            }, out result, out message );
+            }, ref result, ref message );
 
             return result;
         }
@@ -110,7 +110,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.GetHistoricalCacheInfoBy( alarmSessionID, userID, retrieveRequest, out memKpi, out memHistoricalMessages, out retNextRetryCondition );
-            }, out result, out message );
+            }, ref result, ref message );
 
             nextRetryCondition = retNextRetryCondition;
             kpi = memKpi;
@@ -155,7 +155,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             {
                 return proxy.GetHistoricalInfoBy( alarmSessionID, userID, retrieveRequest, out memKpi, out memHistoricalMessages,
                           out retNextRetryCondition, out retIsRetrieveEnd, out retProgress );
-            }, out result, out message );
+            }, ref result, ref message );
 
             nextRetryCondition = retNextRetryCondition;
             isRetrieveEnd = retIsRetrieveEnd;
@@ -185,7 +185,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.ClearAlarmSession( alarmSessionID, userID );
-            }, out result, out message );
+            }, ref result, ref message );
 
             return result;
         }
@@ -209,7 +209,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.CancelGetHistoricalInfo( alarmSessionID, userID );
-            }, out result, out message );
+            }, ref result, ref message );
 
             return result;
         }

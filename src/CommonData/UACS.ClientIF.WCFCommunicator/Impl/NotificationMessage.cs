@@ -35,7 +35,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.NotifyHISAlarmInfo( encrypted );
-            }, out result, out message );
+            }, ref result, ref message );
 
             return result;
         }

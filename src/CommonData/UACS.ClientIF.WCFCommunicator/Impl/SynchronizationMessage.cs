@@ -33,7 +33,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.GetUacsEngFileInfoList( out engFileListResult );
-            }, out result, out message );
+            }, ref result, ref message );
 
 
             if ( result == UACSRtnCode.eSuccess )
@@ -59,7 +59,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.BackupAlarmData( alarmKind, backupFileName );
-            }, out result, out message );
+            }, ref result, ref message );
 
             return result;
         }
@@ -80,7 +80,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
             Connection.ExecuteProxyMethod( proxy =>
             {
                 return proxy.RestoreAlarmData( alarmKind, restoreFileName, restoreMode );
-            }, out result, out message );
+            }, ref result, ref message );
 
             return result;
         }

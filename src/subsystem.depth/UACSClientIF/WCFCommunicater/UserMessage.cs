@@ -51,7 +51,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
             Connection.ExecuteProxyMethod(
                 proxy => proxy.RegistUserProfile(profile, out retUserID, out retReuseProfileFlag),
-                out rslt, out respclose);
+                ref rslt, ref respclose);
 
             if (rslt == UACSRtnCode.Succeed)
             {
@@ -78,7 +78,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
             Connection.ExecuteProxyMethod(
                 proxy => proxy.ReleaseUserProfile(userID),
-                out rslt, out respclose);
+                ref rslt, ref respclose);
 
             return rslt;
         }
@@ -98,7 +98,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
             Connection.ExecuteProxyMethod(
                 proxy => proxy.UpdateUserProfile(userID, profile),
-                out rslt, out respclose);
+                ref rslt, ref respclose);
 
             return rslt;
         }

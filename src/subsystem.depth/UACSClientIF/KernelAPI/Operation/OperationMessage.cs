@@ -37,7 +37,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
             Connection.ExecuteProxyMethod(
                 proxy => proxy.RequestAckDelAlarm(opeType, userID, alarmIdList, out stream),
-                out rslt, out respclose);
+                ref rslt, ref respclose);
             //正常に通信・引き渡しが出来たとき
             if (rslt == UACSRtnCode.Succeed)
                 { MessageFormat.DeserializeDataContract(stream, out results); }
@@ -67,7 +67,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
             Connection.ExecuteProxyMethod(
                 proxy => proxy.RequestShelvingAlarm(userID, targetShelfName, alarmIdList, out stream),
-                out rslt, out respclose);
+                ref rslt, ref respclose);
             //正常に通信・引き渡しが出来たとき
             if (rslt == UACSRtnCode.Succeed)
             {
@@ -96,7 +96,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
             Connection.ExecuteProxyMethod(
                 proxy => proxy.SwitchSupressionGroupSetting(userID, groupSwitchTargetList, out stream),
-                out rslt, out respclose);
+                ref rslt, ref respclose);
             //正常に通信・引き渡しが出来たとき
             if (rslt == UACSRtnCode.Succeed)
                 { MessageFormat.DeserializeDataContract(stream, out errorCodeList); }
@@ -124,7 +124,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
             Connection.ExecuteProxyMethod(
                 proxy => proxy.UnshelveMessages(userID, alarmIDList, targetShelfNameList, out stream),
-                out rslt, out respclose);
+                ref rslt, ref respclose);
             //正常に通信・引き渡しが出来たとき
             if (rslt == UACSRtnCode.Succeed)
                 { MessageFormat.DeserializeDataContract(stream, out errorCodeList); }
@@ -149,7 +149,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
             Connection.ExecuteProxyMethod(
                 proxy => proxy.ResetShelf(userID, targetShelfName),
-                out rslt, out respclose);
+                ref rslt, ref respclose);
 
             return rslt;
         }
