@@ -30,7 +30,6 @@ namespace Welbetor.IA.iPCS.UACS.AgentServerStub
         #region 変数
 
         private const string Ns = "http://tempuri.org/";
-        private static readonly Type[] KnownTypes = { typeof(AttributesRecipe), typeof(SearchCondition) };
         private readonly IPAddress address;
         private readonly int port;
         private readonly List<TcpClient> clients = new List<TcpClient>();
@@ -257,7 +256,7 @@ namespace Welbetor.IA.iPCS.UACS.AgentServerStub
 
         private static DataContractSerializer Serializer(Type type, string name)
         {
-            return new DataContractSerializer(type, name, Ns, KnownTypes);
+            return new DataContractSerializer(type, name, Ns);
         }
         #endregion
         #region フレーミング
@@ -346,7 +345,7 @@ namespace Welbetor.IA.iPCS.UACS.AgentServerStub
                 lock (this)
                 {
                     var data = this.Encoder.WriteMessage(message, int.MaxValue, BufferManager.CreateBufferManager(0, 0));
-                    this.stream.Write(Record(0x06, data.Array.Skip(data.Offset).Take(data.Count).ToArray()));
+                    this.stream.Write(Record(0x06, data.ToArray()));
                 }
             }
         }
