@@ -244,6 +244,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator.Tests
                     server.Stop();
                     Assert.Equal(UACSRtnCode.SESSION_DISCONNECT, client.User.UpdateUserProfile(userID, new UserProfileInfo()));
                     Assert.Equal(UACSRtnCode.SESSION_DISCONNECT, client.User.UpdateUserProfile(userID, new UserProfileInfo()));
+                    Assert.Equal(UACSRtnCode.SESSION_DISCONNECT, client.Connection.RequestRestartSession(true));
                     Assert.Equal(0, restarted);
 
                     server.Start();

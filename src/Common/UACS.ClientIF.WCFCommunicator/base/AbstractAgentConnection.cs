@@ -129,7 +129,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
                     rtnCode = this.RequestEndSession(false);    // 明示的にチャネルをアボートして識別子IDを無効にさせておく
 
                     //チャネル終了要求が正常終了orセッションロストの時
-                    if (rtnCode == UACSRtnCode.NORMAL || rtnCode == UACSRtnCode.SESSIONLOST)
+                    if (rtnCode == UACSRtnCode.NORMAL || rtnCode == UACSRtnCode.SESSIONLOST || rtnCode == UACSRtnCode.APINotInitial)
                     {
                         // セッションを異常
                         if (this.EndPoint.IsAborted == true)
