@@ -170,7 +170,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 			if (result == null) {
 				return;
 			}
-			result.AsyncWaitHandle.Close();
+			// 待機ハンドルは待機しているOpenChannelがfinallyで閉じる(ここで閉じると待機中のWaitOneが失敗する)
 		}
 
 		public UACSRtnCode EndSession(bool forceAbort)
