@@ -170,7 +170,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 			if (result == null) {
 				return;
 			}
-			// 待機ハンドルは待機しているOpenChannelがfinallyで閉じる(ここで閉じると待機中のWaitOneが失敗する)
+			// 待機ハンドルは完了を待ち終えたOpenChannelがfinallyで閉じる(ここで閉じると待機中のWaitOneが失敗する)
 		}
 
 		public UACSRtnCode EndSession(bool forceAbort)
