@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace Welbetor.IA.iPCS.UACS.ServerTool.Logger
 {
@@ -60,7 +61,7 @@ namespace Welbetor.IA.iPCS.UACS.ServerTool.Logger
         }
 
         /// <summary>呼び出し元の情報付きで情報ログを出力します。</summary>
-        public void WriteInfo(MessageCode code, string message, string method, string file, int line)
+        public void WriteInfo(MessageCode code, string message, [CallerMemberName] string method = "", [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
         {
             this.Write("INFO", (uint)code, string.Format("{0} ({1} {2}:{3})", message, method, file, line));
         }

@@ -86,8 +86,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
                 }
 
                 UACSServerLogger.GetInstance().WriteInfo( MessageCode.eDebugLog, 
-                    string.Format( "{0}[ID:{1}].{2}: Event Subscribe Count = {3}.", GetType().Name, this.ID, MethodBase.GetCurrentMethod().Name, this.eventHandlerCount ), 
-                    MethodBase.GetCurrentMethod().Name, "F:\\b\\1\\_work\\104\\l\\UACS\\R1.01.10\\release\\src\\Common\\UACS.ClientIF.WCFCommunicator\\Impl\\KernelAgentConnection.cs", 93 );
+                    string.Format( "{0}[ID:{1}].{2}: Event Subscribe Count = {3}.", GetType().Name, this.ID, MethodBase.GetCurrentMethod().Name, this.eventHandlerCount ) );
             }
         }
 
@@ -116,8 +115,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
                         notifyClass.RecvAgentServerNotification -= this.CallBack;
                         this.eventHandlerCount--;
                         UACSServerLogger.GetInstance().WriteInfo( MessageCode.eDebugLog, 
-                            string.Format( "{0}[ID:{1}].{2}: Event Subscribe Count = {3}.", GetType().Name, ID, "EndSession", eventHandlerCount ), 
-                            "EndSession", "F:\\b\\1\\_work\\104\\l\\UACS\\R1.01.10\\release\\src\\Common\\UACS.ClientIF.WCFCommunicator\\Impl\\KernelAgentConnection.cs", 122 );
+                            string.Format( "{0}[ID:{1}].{2}: Event Subscribe Count = {3}.", GetType().Name, ID, "EndSession", eventHandlerCount ) );
                         notifyClass = null;
                     }
                 } );
@@ -130,8 +128,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
         private void CallBack( NotificationData notification )
         {
             UACSServerLogger.GetInstance().WriteInfo( MessageCode.eDebugLog, 
-                string.Format( "{0}[ID:{1}].{2} from IP Address = {3}, Event Subscribe Count = {4}.", GetType().Name, ID, MethodBase.GetCurrentMethod().Name, this.ServerIPAddress, this.eventHandlerCount ), 
-                MethodBase.GetCurrentMethod().Name, "F:\\b\\1\\_work\\104\\l\\UACS\\R1.01.10\\release\\src\\Common\\UACS.ClientIF.WCFCommunicator\\Impl\\KernelAgentConnection.cs", 136 );
+                string.Format( "{0}[ID:{1}].{2} from IP Address = {3}, Event Subscribe Count = {4}.", GetType().Name, ID, MethodBase.GetCurrentMethod().Name, this.ServerIPAddress, this.eventHandlerCount ) );
             this.RecvAgentServerNotification?.Invoke(notification);
         }
     }
