@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.ServiceModel;
-using Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator;
 using Welbetor.IA.iPCS.UACS.CommonData;
 using Welbetor.IA.iPCS.UACS.ServerTool.Logger;
 using Welbetor.IA.iPCS.UACS.WCFCommonLibrary;
@@ -33,7 +32,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 			}
 		}
 
-		public TWCFContract MakeEndPoint(IPAddress serverIPAddress, int accessPort, Welbetor.IA.iPCS.UACS.WCFCommonLibrary.ConfigParam config) {
+		public TWCFContract MakeEndPoint(IPAddress serverIPAddress, int accessPort, ConfigParam config) {
 			if (serverIPAddress == null || accessPort <= 0 || config == null) return default(TWCFContract);
 
 			EndpointAddress endpointAddress = CreateEndpointAddress(serverIPAddress, accessPort);
@@ -59,7 +58,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 		}
 
 
-		public TWCFContract MakeEndPoint(IPAddress serverIPAddress, int accessPort, Welbetor.IA.iPCS.UACS.WCFCommonLibrary.ConfigParam config, AgentServerNotification notifyClass) {
+		public TWCFContract MakeEndPoint(IPAddress serverIPAddress, int accessPort, ConfigParam config, AgentServerNotification notifyClass) {
 			if (serverIPAddress == null || accessPort <= 0 || config == null || notifyClass == null) return default(TWCFContract);
 
 			EndpointAddress endpointAddress = CreateEndpointAddress(serverIPAddress, accessPort);
@@ -94,7 +93,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 			return new EndpointAddress(string.Format("net.tcp://{0}:{1}/AgentServerWCFService/", serverIPAddress.ToString(), accessPort) + typeof(TWCFContract).Name);
 		}
 
-		private static NetTcpBinding CreateBinding(Welbetor.IA.iPCS.UACS.WCFCommonLibrary.ConfigParam config) {
+		private static NetTcpBinding CreateBinding(ConfigParam config) {
 			NetTcpBinding binding = new NetTcpBinding(SecurityMode.Transport);
 
 			binding.ReceiveTimeout = new TimeSpan(0, 0, config.Paramater.ReceiveTimeout);
@@ -116,7 +115,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 			return binding;
 		}
 
-		private TWCFContract OpenChannel(ChannelFactory<TWCFContract> newFactory, Welbetor.IA.iPCS.UACS.WCFCommonLibrary.ConfigParam config, TimeSpan openTimeout) {
+		private TWCFContract OpenChannel(ChannelFactory<TWCFContract> newFactory, ConfigParam config, TimeSpan openTimeout) {
 			TWCFContract channel = default(TWCFContract);
 			IContextChannel newChannel = null;
 			IAsyncResult iar = null;
@@ -127,7 +126,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 				channel = newFactory.CreateChannel();
 				newChannel = (IContextChannel)channel;
 
-				newChannel.OperationTimeout = new System.TimeSpan(0, 0, config.Paramater.OperationTimeout);
+				newChannel.OperationTimeout = new TimeSpan(0, 0, config.Paramater.OperationTimeout);
 
 
 				UACSServerLogger.GetInstance().WriteInfo(0, string.Format("{0}: {1}.", "OperationTimeout", newChannel.OperationTimeout));
@@ -205,10 +204,10 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator {
 		public event RecvServerNotification RecvAgentServerNotification;
 
 		// デリゲートの定義
-		public delegate void RecvServerNotification(Welbetor.IA.iPCS.UACS.CommonData.NotificationData notification);
+		public delegate void RecvServerNotification(NotificationData notification);
 
 		// 通知を行う処理
-		public void NotifyFromAgentServer(Welbetor.IA.iPCS.UACS.CommonData.NotificationData notification)
+		public void NotifyFromAgentServer(NotificationData notification)
 		{
 			// 呼び出しリストに誰か登録していれば実行
 			if (notification != null )
