@@ -1,6 +1,4 @@
 using System;
-using Welbetor.IA.iPCS.UACS.CommonData.ClientAgentMessage;
-using Welbetor.IA.iPCS.UACS.WCFCommonLibrary;
 
 
 namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
