@@ -28,7 +28,7 @@ namespace Welbetor.IA.iPCS.UACS.ClientIF.WCFCommunicator
 
         internal AbstractAgentConnection(IPAddress serverIPAddress, int accessPort)
         {
-            // 表示086「ID割り当て」
+            // ID割り当て
             this.ID = Guid.NewGuid();
             this.ServerIPAddress = serverIPAddress;
             this.ServerAccessPort = accessPort;
